@@ -45,6 +45,24 @@ namespace WarzoneSupport
         }
     }
 
+    public static class BenchmarkHistory
+    {
+        /// <summary>
+        /// The capture paths of one measurement, as its summary names them; whether each file
+        /// still exists is read from the disk by the evidence itself.
+        /// </summary>
+        public static BenchmarkCaptureEvidence GetCaptureEvidence(BenchmarkSummary summary)
+        {
+            return new BenchmarkCaptureEvidence
+            {
+                SummaryPath = summary.SummaryPath,
+                MinimumPath = summary.MinScreenshotPath,
+                MaximumPath = summary.MaxScreenshotPath,
+                SessionDirectory = string.IsNullOrWhiteSpace(summary.SummaryPath) ? "" : Path.GetDirectoryName(summary.SummaryPath)
+            };
+        }
+    }
+
     internal sealed class ComparisonState
     {
         public string BaselineSummaryPath { get; set; }

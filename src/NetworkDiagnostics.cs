@@ -22,7 +22,8 @@ namespace WarzoneSupport
         private const int DefaultPingSamples = 10;
         private const int DefaultPingTimeoutMs = 900;
         private const int DnsTimeoutMs = 3000;
-        private const string PublicProbeAddress = "1.1.1.1";
+        // Read once. The default is the public probe; runs and tests here point it at this machine.
+        private static readonly string PublicProbeAddress = Environment.GetEnvironmentVariable("WARZONE_PUBLIC_PROBE") ?? "1.1.1.1";
 
         /// <summary>
         /// Uses 10 samples and a 900 ms timeout per reply, and reports no progress.
@@ -663,7 +664,7 @@ namespace WarzoneSupport
         /// ExitCode stays null unless the process exited on its own. Callers therefore treat a null
         /// code, a timeout or Started = false as failure.
         /// </summary>
-        private static CommandExecutionResult RunFixedCommand(string fileName, string arguments, int timeoutMilliseconds)
+        internal static CommandExecutionResult RunFixedCommand(string fileName, string arguments, int timeoutMilliseconds)
         {
             CommandExecutionResult result = new CommandExecutionResult();
             StringBuilder standardOutput = new StringBuilder();
@@ -768,7 +769,7 @@ namespace WarzoneSupport
             try { progress(message); } catch { }
         }
 
-        private sealed class CommandExecutionResult
+        internal sealed class CommandExecutionResult
         {
             public bool Started;
             public bool TimedOut;
