@@ -10,6 +10,8 @@ namespace WarzoneSupport
     /// </summary>
     internal static class Data
     {
+        private static readonly object LogSync = new object();
+
         /// <summary>
         /// Folder under LocalApplicationData, created on every read when it is missing.
         /// </summary>
@@ -44,7 +46,7 @@ namespace WarzoneSupport
             try
             {
                 string line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " [" + area + "] " + message + Environment.NewLine;
-                lock (typeof(Data)) File.AppendAllText(Path.Combine(Root, "client.log"), line, Encoding.UTF8);
+                lock (LogSync) File.AppendAllText(Path.Combine(Root, "client.log"), line, Encoding.UTF8);
             }
             catch { }
         }

@@ -164,6 +164,8 @@ namespace WarzoneSupport
                 Write("PC registrada en el portal.");
                 portal.ReportHardware(hardware);
                 ShowStatus(status);
+                statusTimer.Stop();
+                RefreshStatus();
             }, () => button.Enabled = true);
         }
 

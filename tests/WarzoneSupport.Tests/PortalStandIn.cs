@@ -29,9 +29,7 @@ namespace WarzoneSupport.Tests
             process = new Process { StartInfo = start };
             process.OutputDataReceived += (sender, args) =>
             {
-                if (args.Data == null) return;
-                Console.WriteLine(args.Data);
-                if (args.Data.StartsWith("PORTAL listening on ")) listening.TrySetResult(args.Data.Substring("PORTAL listening on ".Length));
+                if (args.Data != null && args.Data.StartsWith("PORTAL listening on ")) listening.TrySetResult(args.Data.Substring("PORTAL listening on ".Length));
             };
             process.Start();
             process.BeginOutputReadLine();
