@@ -552,6 +552,8 @@ namespace WarzoneSupport
                         catch { }
                     }
                 }
+                // The error response holds its connection until it is closed, whatever the status.
+                if (errorResponse != null) errorResponse.Close();
                 // Every HTTP failure surfaces as InvalidOperationException, with the original
                 // WebException kept as the inner exception.
                 throw new InvalidOperationException(message, ex);

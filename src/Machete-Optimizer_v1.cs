@@ -56,7 +56,7 @@ namespace WarzoneSupport
         {
             if (GpuCountersReady) return;
             // Set before the work so a failed enumeration is not retried on every sample; only
-            // Dispose resets it.
+            // Dispose or a failed read of the built counters resets it.
             GpuCountersReady = true;
             GpuCounters = new List<PerformanceCounter>();
             try
@@ -67,13 +67,17 @@ namespace WarzoneSupport
                     if (name.IndexOf("engtype_3D", StringComparison.OrdinalIgnoreCase) < 0) continue;
                     var c = new PerformanceCounter("GPU Engine", "Utilization Percentage", name, true);
                     // Primes each counter so the first real sample is not zero; a failure on any
-                    // instance clears the whole list and leaves GPU load on the fallback path
-                    // empty.
-                    c.NextValue();
+                    // instance disposes and clears the whole list and leaves GPU load on the
+                    // fallback path empty.
                     GpuCounters.Add(c);
+                    c.NextValue();
                 }
             }
-            catch { GpuCounters.Clear(); }
+            catch
+            {
+                foreach (var counter in GpuCounters) { try { counter.Dispose(); } catch { } }
+                GpuCounters.Clear();
+            }
         }
 
         private static string LocateNvidiaSmi()
@@ -167,7 +171,14 @@ namespace WarzoneSupport
                         metrics.GpuPercent = Math.Min(100, total);
                     }
                 }
-                catch { }
+                catch
+                {
+                    // A counter whose process has exited throws on every read, so the list is
+                    // released and enumerated again on the next sample.
+                    foreach (var counter in GpuCounters) { try { counter.Dispose(); } catch { } }
+                    GpuCounters = null;
+                    GpuCountersReady = false;
+                }
                 return metrics;
             }
         }
