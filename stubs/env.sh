@@ -2,6 +2,7 @@
 # - stubs/bin first on PATH: netsh.exe, ipconfig.exe and nvcplui.exe are started by name.
 # - the kernel32 stand-in, built with gcc into $STUB_RUN and mapped for Mono through MONO_CONFIG.
 # - the public probe of NetworkDiagnostics pointed at this machine.
+# - display: the command prefix that gives the program a display, xvfb-run when none is set.
 # - netns_up / netns_down NAME: a network namespace whose default gateway is the host end of a
 #   veth pair (our own test host), with a resolv.conf naming 127.0.0.1, so that whatever runs
 #   inside pings and resolves only on this machine.
@@ -14,6 +15,10 @@ sed "s#<dllmap dll=\"i:kernel32.dll\">#&<dllentry dll=\"$STUB_RUN/libkernel32.so
 export MONO_CONFIG="$STUB_RUN/mono-config"
 export PATH="$STUBS/bin:$PATH"
 export WARZONE_PUBLIC_PROBE=127.0.0.1
+# -noreset: Mono connects to the display twice, and Xvfb's reset after the first disconnect could
+# drop the second connection.
+display=()
+[ -n "${DISPLAY:-}" ] || display=(xvfb-run -a -s "-screen 0 1280x1024x24 -noreset")
 # One subnet a run, so that two runs side by side do not share a route.
 NETNS_GATEWAY=10.213.$(($$ % 250 + 1)).1
 

@@ -18,9 +18,5 @@ for _ in $(seq 300); do grep -q "PORTAL listo" "$STUB_RUN/portal.log" && break; 
 tail -f "$STUB_RUN/portal.log" &
 echo "Código de invitación para esta prueba: $code"
 export http_proxy=http://127.0.0.1:$port
-display=()
-# -noreset: Mono connects to the display twice, and Xvfb's reset after the first disconnect could
-# drop the second connection.
-[ -n "${DISPLAY:-}" ] || display=(xvfb-run -a -s "-screen 0 1280x1024x24 -noreset")
 cd "$root/stubs"
 ip netns exec $ns "${display[@]}" mono "$root/src/bin/Release/net48/WarzoneSupport.exe"
