@@ -125,7 +125,7 @@ namespace WarzoneSupport
                     var status = new MemoryStatusEx();
                     status.Length = (uint)Marshal.SizeOf(typeof(MemoryStatusEx));
                     if (GlobalMemoryStatusEx(ref status))
-                        metrics.RamPercent = Convert.ToDouble(status.MemoryLoad, System.Globalization.CultureInfo.InvariantCulture);
+                        metrics.RamPercent = status.MemoryLoad;
                 }
                 catch { }
                 string smi = LocateNvidiaSmi();

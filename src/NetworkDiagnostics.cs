@@ -367,7 +367,7 @@ namespace WarzoneSupport
             stats.SamplesReceived = stats.SuccessfulRoundTripsMs.Count;
             // Loss counts every sample without a successful reply, exceptions included. For
             // example, 10 sent and 7 received gives 30.0 %.
-            stats.LossPercent = Math.Round(((double)(samples - stats.SamplesReceived) * 100.0) / samples, 1);
+            stats.LossPercent = Math.Round((samples - stats.SamplesReceived) * 100.0 / samples, 1);
             if (stats.SamplesReceived == 0)
             {
                 stats.Note = "Sin respuestas ICMP. Algunos routers o proveedores bloquean ICMP; esto por sí solo no demuestra que Internet esté caído.";
